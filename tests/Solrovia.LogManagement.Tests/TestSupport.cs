@@ -1,0 +1,64 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Solrovia.ComponentState;
+using Solrovia.Diagnostics;
+using Solrovia.Emcs.MessageBus;
+using Solrovia.Management;
+using Solrovia.Server.Configuration;
+using Xunit;
+
+// The tests share one log folder, one log4net file and the configured ports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Solrovia.LogManagement.Tests
+{
+    internal static class TestSupport
+    {
+        public static readonly SolroviaLogger Log = SolroviaLogger.GetLogger(typeof(TestSupport));
+
+        public static BaseLogicalAddress Self
+        {
+            get { return ComponentIdentification.Current.Address(); }
+        }
+
+        public static string LogFilePath
+        {
+            get { return Path.Combine(SolroviaLogger.GetLogPath(), ComponentIdentification.String() + ".log"); }
+        }
+
+        /// <summary>The component's log file as it is now; log4net holds it open.</summary>
+        public static string ReadLog()
+        {
+            using (var stream = new FileStream(LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+                return reader.ReadToEnd();
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int seconds = 15)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+    }
+
+    internal class StateManager : IComponentStateManager
+    {
+        public int Calls;
+
+        public ComponentStateItem GetState(ComponentStateItem.Mode mode, BaseLogicalAddress address, string itemPath)
+        {
+            Interlocked.Increment(ref Calls);
+            var item = new ComponentStateItem("State", mode.ToString());
+            item.Children.Add(new StateItem("Queue", "3"));
+            return item;
+        }
+    }
+}

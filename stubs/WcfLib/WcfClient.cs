@@ -15,14 +15,17 @@ namespace WcfLib
     public class WcfClient<T> : IWcfClient<T>
     {
         private readonly ChannelFactory<T> factory;
+        private readonly bool abortOnDispose;
 
-        public WcfClient(string host, int port) : this(new ChannelFactory<T>(WcfPorts.Binding(false), WcfPorts.Address<T>(host, port)))
+        public WcfClient(string host, int port) : this(new ChannelFactory<T>(WcfPorts.Binding(false), WcfPorts.Address<T>(host, port)), false)
         {
         }
 
-        protected WcfClient(ChannelFactory<T> factory)
+        /// <param name="abortOnDispose">Drop the channel instead of closing it.</param>
+        protected WcfClient(ChannelFactory<T> factory, bool abortOnDispose)
         {
             this.factory = factory;
+            this.abortOnDispose = abortOnDispose;
             ServerProxy = factory.CreateChannel();
         }
 
@@ -33,7 +36,7 @@ namespace WcfLib
             var channel = (ICommunicationObject)ServerProxy;
             try
             {
-                if (channel.State == CommunicationState.Faulted)
+                if (abortOnDispose || channel.State == CommunicationState.Faulted)
                     channel.Abort();
                 else
                     channel.Close();
@@ -48,12 +51,13 @@ namespace WcfLib
     }
 
     /// <summary>
-    /// A WcfClient whose service calls the callback object back on the same channel.
+    /// A WcfClient whose service calls the callback object back on the same channel. Under Mono,
+    /// closing a duplex channel waits out the whole close timeout (a minute), so it is aborted.
     /// </summary>
     public class WcfDuplexClient<T, TCallback> : WcfClient<T>
     {
         public WcfDuplexClient(string host, int port, TCallback callback)
-            : base(new DuplexChannelFactory<T>(new InstanceContext(callback), WcfPorts.Binding(false), WcfPorts.Address<T>(host, port)))
+            : base(new DuplexChannelFactory<T>(new InstanceContext(callback), WcfPorts.Binding(false), WcfPorts.Address<T>(host, port)), true)
         {
         }
     }

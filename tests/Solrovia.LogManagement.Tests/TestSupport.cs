@@ -5,8 +5,10 @@ using System.Threading;
 using Solrovia.ComponentState;
 using Solrovia.Diagnostics;
 using Solrovia.Emcs.MessageBus;
+using Solrovia.Emcs.MessageBus.Interfaces;
 using Solrovia.Management;
 using Solrovia.Server.Configuration;
+using Solrovia.Utilities;
 using Xunit;
 
 // The tests share one log folder, one log4net file and the configured ports.
@@ -17,6 +19,12 @@ namespace Solrovia.LogManagement.Tests
     internal static class TestSupport
     {
         public static readonly SolroviaLogger Log = SolroviaLogger.GetLogger(typeof(TestSupport));
+
+        static TestSupport()
+        {
+            // Windows finds LogMaster.exe in the application's folder; here it is run from that folder.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        }
 
         public static BaseLogicalAddress Self
         {
@@ -59,6 +67,36 @@ namespace Solrovia.LogManagement.Tests
             var item = new ComponentStateItem("State", mode.ToString());
             item.Children.Add(new StateItem("Queue", "3"));
             return item;
+        }
+    }
+
+    internal class Component : IEmcsComponent
+    {
+        public Component(BaseLogicalAddress identification)
+        {
+            Identification = identification;
+        }
+
+        public BaseLogicalAddress Identification { get; private set; }
+        public string Host { get { return WcfSection.Current.Server.Address; } }
+        public int Port { get { return WcfSection.Current.Server.Port; } }
+    }
+
+    internal class Progress : IProgressMessage
+    {
+        public volatile bool Closed;
+        public int LastPosition = -1;
+
+        public bool Canceled { get; set; }
+
+        public void Pulse(Func<int> currentPosition)
+        {
+            LastPosition = currentPosition();
+        }
+
+        public void CloseProgress()
+        {
+            Closed = true;
         }
     }
 }

@@ -11,19 +11,6 @@ namespace Solrovia.LogManagement.Tests
 {
     public class LevelAndFileTests
     {
-        /// <summary>Writes Info and Warn lines until the log shows what the level lets through.</summary>
-        private static bool levelTakesEffect(bool infoWritten)
-        {
-            return WaitUntil(() =>
-            {
-                string mark = Guid.NewGuid().ToString("N");
-                Log.Info("info " + mark);
-                Log.Warn("warn " + mark);
-                string text = ReadLog();
-                return text.Contains("warn " + mark) && text.Contains("info " + mark) == infoWritten;
-            });
-        }
-
         [Fact]
         public void LocalClientSetsLevelThatLog4NetApplies()
         {
@@ -34,13 +21,14 @@ namespace Solrovia.LogManagement.Tests
                 {
                     client.SetLevel(Self, Level.Warn);
                     Assert.Equal(Level.Warn, client.GetLevel(Self));
-                    Assert.True(levelTakesEffect(false));
+                    Assert.True(LogShows(Log.Info, false));
+                    Assert.True(LogShows(Log.Warn, true));
                 }
                 finally
                 {
                     client.SetLevel(Self, Level.Info);
                 }
-                Assert.True(levelTakesEffect(true));
+                Assert.True(LogShows(Log.Info, true));
             }
         }
 
@@ -62,7 +50,7 @@ namespace Solrovia.LogManagement.Tests
                 }
                 Assert.Equal(Level.Info, client.GetLevel(Self));
             }
-            Assert.True(levelTakesEffect(true));
+            Assert.True(LogShows(Log.Info, true));
         }
 
         [Fact]

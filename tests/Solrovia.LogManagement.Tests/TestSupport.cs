@@ -44,6 +44,17 @@ namespace Solrovia.LogManagement.Tests
                 return reader.ReadToEnd();
         }
 
+        /// <summary>Writes marked lines until the log shows them, or leaves them out, as asked.</summary>
+        public static bool LogShows(Action<string> write, bool shown)
+        {
+            return WaitUntil(() =>
+            {
+                string mark = Guid.NewGuid().ToString("N");
+                write(mark);
+                return ReadLog().Contains(mark) == shown;
+            });
+        }
+
         public static bool WaitUntil(Func<bool> condition, int seconds = 15)
         {
             var watch = Stopwatch.StartNew();

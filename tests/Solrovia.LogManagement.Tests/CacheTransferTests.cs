@@ -89,7 +89,7 @@ namespace Solrovia.LogManagement.Tests
             Assert.True(WaitUntil(() => File.Exists(list)));
             Assert.Equal(ids.Select(completedFile).OrderBy(p => p), File.ReadAllLines(list).Select(l => l.Substring(0, l.IndexOf(" [", StringComparison.Ordinal))).OrderBy(p => p));
             Thread.Sleep(500);
-            Assert.DoesNotContain("Error launching log viewer", ReadLog().Substring(ReadLog().IndexOf(mark, StringComparison.Ordinal)));
+            Assert.DoesNotContain("Error launching log viewer", LogSince(mark));
         }
 
         [Fact]
@@ -119,8 +119,8 @@ namespace Solrovia.LogManagement.Tests
             cache.GetLogFilesInfo(true);
 
             Assert.Equal(before, File.ReadAllText(path));
-            Assert.Contains("[" + EventId.LogCacheSessionInactive + "]", ReadLog());
-            Assert.Contains("[" + EventId.LogCacheInvalidRequest + "]", ReadLog());
+            Assert.Contains("[" + EventId.LogCacheSessionInactive + "]", LogSince(mark));
+            Assert.Contains("[" + EventId.LogCacheInvalidRequest + "]", LogSince(mark));
         }
     }
 

@@ -58,6 +58,8 @@ namespace Solrovia.LogManagement.Tests
             File.WriteAllText(old, "2001-01-01 10:00:00,000 [1] INFO  x - old\r\n");
             File.SetLastWriteTime(old, DateTime.Now.AddDays(-400));
             var states = new StateManager();
+            string mark = Guid.NewGuid().ToString("N");
+            Log.Info(mark);
             using (var container = new LogManagerContainer(states))
             {
                 Assert.NotNull(container.LogCacheManager);
@@ -66,7 +68,7 @@ namespace Solrovia.LogManagement.Tests
             }
             Assert.Equal(0, states.Calls);
             Assert.True(File.Exists(old));
-            Assert.Contains("WCF section is missing from config or port=0", ReadLog());
+            Assert.Contains("WCF section is missing from config or port=0", LogSince(mark));
             File.Delete(old);
         }
 
@@ -78,15 +80,15 @@ namespace Solrovia.LogManagement.Tests
             var states = new StateManager();
             using (var stateLogger = new ComponentStateLogger(states))
             {
-                Assert.True(WaitUntil(() => ReadLog().Contains("[" + EventId.StateSummaryInfo + "]   Queue: 3")));
-                Assert.Contains("[" + EventId.StateSummaryInfo + "] State: Summary", ReadLog().Substring(ReadLog().IndexOf(mark, StringComparison.Ordinal)));
-                Assert.DoesNotContain("[" + EventId.StateDetailedInfo + "]", ReadLog().Substring(ReadLog().IndexOf(mark, StringComparison.Ordinal)));
+                Assert.True(WaitUntil(() => LogSince(mark).Contains("[" + EventId.StateSummaryInfo + "]   Queue: 3")));
+                Assert.Contains("[" + EventId.StateSummaryInfo + "] State: Summary", LogSince(mark));
+                Assert.DoesNotContain("[" + EventId.StateDetailedInfo + "]", LogSince(mark));
                 try
                 {
                     LogManagerServer.SetLevel(Level.Debug);
                     Assert.True(LogShows(Log.Debug, true));
                     stateLogger.LogSnapshot();
-                    Assert.Contains("[" + EventId.StateDetailedInfo + "] State: Detailed", ReadLog());
+                    Assert.Contains("[" + EventId.StateDetailedInfo + "] State: Detailed", LogSince(mark));
                 }
                 finally
                 {

@@ -56,7 +56,8 @@ namespace Solrovia.LogManagement.Tests
         [Fact]
         public void LogFilesAreListedLocallyAndRemotely()
         {
-            Log.Info("a line so that the log has a date range");
+            string mark = Guid.NewGuid().ToString("N");
+            Log.Info(mark);
             string folder = SolroviaLogger.GetLogPath();
             string cacheFile = new CachedLogFileInfo(Self, DateTime.Now, DateTime.Now, DateTime.Now, 99).ToFilePath();
             string undated = Path.Combine(folder, ComponentIdentification.String() + ".log.9");
@@ -71,7 +72,7 @@ namespace Solrovia.LogManagement.Tests
                 Assert.Equal(LogFilePath, current.FileName);
                 Assert.Null(current.SessionNumber);
                 Assert.True(current.Start <= current.End && current.End <= DateTime.Now);
-                Assert.Contains("No dated record in " + undated, ReadLog());
+                Assert.Contains("No dated record in " + undated, LogSince(mark));
 
                 using (new LogManagerContainer(new StateManager()))
                 using (var client = new LogManagerClient("127.0.0.1", WcfSection.Current.Server.Port))
@@ -92,6 +93,8 @@ namespace Solrovia.LogManagement.Tests
         public void ConfigErrorsThrowAndAreLogged()
         {
             string path = Path.GetTempFileName();
+            string mark = Guid.NewGuid().ToString("N");
+            Log.Info(mark);
             Func<string, LogException.Cause> causeOf = appenders =>
             {
                 File.WriteAllText(path, "<log4net>" + appenders + "</log4net>");
@@ -106,7 +109,7 @@ namespace Solrovia.LogManagement.Tests
                     causeOf(fileAppender("<param name='LevelMin' value='INFO' />") + fileAppender("<param name='LevelMin' value='DEBUG' />")));
                 Assert.Equal(LogException.Cause.CantGetLevel, causeOf("<appender name='C' type='log4net.Appender.ConsoleAppender' />"));
                 Assert.Equal(LogException.Cause.UnknownLevelValue, causeOf(fileAppender("<param name='LevelMin' value='warn' />")));
-                Assert.Contains("[" + EventId.Log4NetUnknownLevelValue + "] " + LogException.Cause.UnknownLevelValue, ReadLog());
+                Assert.Contains("[" + EventId.Log4NetUnknownLevelValue + "] " + LogException.Cause.UnknownLevelValue, LogSince(mark));
             }
             finally
             {

@@ -44,6 +44,13 @@ namespace Solrovia.LogManagement.Tests
                 return reader.ReadToEnd();
         }
 
+        /// <summary>The log from the line holding mark on.</summary>
+        public static string LogSince(string mark)
+        {
+            string text = ReadLog();
+            return text.Substring(text.IndexOf(mark, StringComparison.Ordinal));
+        }
+
         /// <summary>Writes marked lines until the log shows them, or leaves them out, as asked.</summary>
         public static bool LogShows(Action<string> write, bool shown)
         {

@@ -19,7 +19,6 @@ namespace Solrovia.Server.Configuration
         public int CollectFrequency
         {
             get { return (int)this["collectFrequency"]; }
-            set { this["collectFrequency"] = value; }
         }
 
         /// <summary>Days after which log files are deleted.</summary>
@@ -27,7 +26,6 @@ namespace Solrovia.Server.Configuration
         public int LogExpiry
         {
             get { return (int)this["logExpiry"]; }
-            set { this["logExpiry"] = value; }
         }
 
         /// <summary>Calls per second that the WCF hosts may serve before log transfers slow down.</summary>
@@ -35,7 +33,6 @@ namespace Solrovia.Server.Configuration
         public int WcfOperationsThreshold
         {
             get { return (int)this["wcfOperationsThreshold"]; }
-            set { this["wcfOperationsThreshold"] = value; }
         }
     }
 }

@@ -27,14 +27,12 @@ namespace Solrovia.Server.Configuration
             public string Address
             {
                 get { return (string)this["address"]; }
-                set { this["address"] = value; }
             }
 
             [ConfigurationProperty("port", DefaultValue = 0)]
             public int Port
             {
                 get { return (int)this["port"]; }
-                set { this["port"] = value; }
             }
         }
     }

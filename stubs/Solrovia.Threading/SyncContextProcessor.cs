@@ -6,12 +6,11 @@ using System.Threading;
 namespace Solrovia.Threading.Processor
 {
     /// <summary>
-    /// Runs actions one at a time on its own thread, which also has this object as its
-    /// SynchronizationContext. Send waits for the action (and rethrows its exception); called on
-    /// the processor's thread it runs the action at once. Post queues and returns. StopProcessing
-    /// runs what is queued and ends the thread; later actions are dropped.
+    /// Runs actions one at a time on its own thread. Send waits for the action (and rethrows its
+    /// exception); called on the processor's thread it runs the action at once. Post queues and
+    /// returns. StopProcessing runs what is queued and ends the thread; later actions are dropped.
     /// </summary>
-    public class SyncContextProcessor : SynchronizationContext, IDisposable
+    public class SyncContextProcessor : IDisposable
     {
         private readonly string name;
         private readonly BlockingCollection<WorkItem> queue = new BlockingCollection<WorkItem>();
@@ -55,16 +54,6 @@ namespace Solrovia.Threading.Processor
             enqueue(new WorkItem(action));
         }
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            Send(() => d(state));
-        }
-
-        public override void Post(SendOrPostCallback d, object state)
-        {
-            Post(() => d(state));
-        }
-
         public void Dispose()
         {
             StopProcessing();
@@ -86,7 +75,6 @@ namespace Solrovia.Threading.Processor
 
         private void run()
         {
-            SetSynchronizationContext(this);
             foreach (WorkItem item in queue.GetConsumingEnumerable())
                 item.Run();
         }

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.ServiceModel;
 using System.Threading;
 using Solrovia.Diagnostics;
 using Solrovia.Emcs.MessageBus;
 using Solrovia.Utilities;
+using WcfLib;
 using Xunit;
 using static Solrovia.LogManagement.Tests.TestSupport;
 
@@ -129,12 +131,16 @@ namespace Solrovia.LogManagement.Tests
         private class Recorder : ILogTransferCallback
         {
             public readonly List<Tuple<int, bool, int>> Chunks = new List<Tuple<int, bool, int>>();
+            public readonly List<DateTime> Times = new List<DateTime>();
 
             public void TransferLogChunk(BaseLogicalAddress address, DateTime seedTime, int requestId, int chunk, bool last, GZipCompressor.Packet packet)
             {
                 string text = System.Text.Encoding.ASCII.GetString(GZipCompressor.Decompress(packet));
                 lock (Chunks)
+                {
+                    Times.Add(DateTime.UtcNow);
                     Chunks.Add(Tuple.Create(chunk, last, text.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries).Length));
+                }
             }
         }
 
@@ -153,12 +159,35 @@ namespace Solrovia.LogManagement.Tests
             }
         }
 
+        [ServiceContract]
+        public interface IPing
+        {
+            [OperationContract]
+            int Ping(int value);
+        }
+
+        [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+        private class Pinger : IPing
+        {
+            public int Ping(int value)
+            {
+                return value;
+            }
+        }
+
+        private static readonly DateTime start = new DateTime(2020, 1, 1, 10, 0, 0);
+
+        private static string writeRecords(int count)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllLines(path, Enumerable.Range(0, count).Select(i => start.AddSeconds(i).ToString("yyyy-MM-dd HH:mm:ss,fff") + " [1] INFO  x - line " + i));
+            return path;
+        }
+
         [Fact]
         public void RecordsGoInChunksOfHundredLastOneFlagged()
         {
-            string path = Path.GetTempFileName();
-            DateTime start = new DateTime(2020, 1, 1, 10, 0, 0);
-            File.WriteAllLines(path, Enumerable.Range(0, 250).Select(i => start.AddSeconds(i).ToString("yyyy-MM-dd HH:mm:ss,fff") + " [1] INFO  x - line " + i));
+            string path = writeRecords(250);
             var queued = new Recorder();
             var sent = new Recorder();
             using (var sender = new LogSender(new OneFile(path), new ComponentStateLogger(new StateManager())))
@@ -173,6 +202,26 @@ namespace Solrovia.LogManagement.Tests
             File.Delete(path);
             Assert.Empty(queued.Chunks);
             Assert.Equal(new[] { Tuple.Create(1, false, 100), Tuple.Create(2, false, 100), Tuple.Create(3, true, 50) }, sent.Chunks);
+        }
+
+        [Fact]
+        public void ChunksWaitWhileHostsServeManyOtherCalls()
+        {
+            string path = writeRecords(250);
+            var sent = new Recorder();
+            // The tests' threshold of 5 calls a second lets 10 other calls in 2 s pass.
+            using (new WcfHost<IPing>("127.0.0.1", 18770, new Pinger(), false, true))
+            using (var client = new WcfClient<IPing>("127.0.0.1", 18770))
+            using (var sender = new LogSender(new OneFile(path), new ComponentStateLogger(new StateManager())))
+            {
+                for (int i = 0; i < 30; i++)
+                    client.ServerProxy.Ping(i);
+                sender.RequestLog(new LogRequest("127.0.0.1", start, 3, start, start.AddHours(1)), sent);
+                sender.Start();
+                Assert.True(WaitUntil(() => sent.Chunks.Count == 3));
+            }
+            File.Delete(path);
+            Assert.True((sent.Times[1] - sent.Times[0]).TotalMilliseconds >= 40);
         }
     }
 }

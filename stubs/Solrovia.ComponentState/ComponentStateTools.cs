@@ -7,7 +7,7 @@ namespace Solrovia.ComponentState
     public static class ComponentStateTools
     {
         /// <summary>
-        /// Seconds that the component's clock is ahead of this one's. sync returns the
+        /// Seconds that this machine's clock is ahead of the component's. sync returns the
         /// component's time in UTC; it is compared with the middle of the call.
         /// </summary>
         public static int GetComponentTimeDelta(Func<DateTime> sync, BaseLogicalAddress address)
@@ -15,7 +15,7 @@ namespace Solrovia.ComponentState
             DateTime before = DateTime.UtcNow;
             DateTime remote = sync();
             DateTime middle = before + TimeSpan.FromTicks((DateTime.UtcNow - before).Ticks / 2);
-            return (int)Math.Round((remote - middle).TotalSeconds);
+            return (int)Math.Round((middle - remote).TotalSeconds);
         }
     }
 }

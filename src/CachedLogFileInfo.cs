@@ -57,6 +57,7 @@ namespace Solrovia.LogManagement
             BaseLogicalAddress address = BaseLogicalAddress.CreateFromString(parts[0], ref success);
             if (!success)
                 return info;
+            success = false;
 
             DateTime sessionTime;
             if (!DateTime.TryParseExact(parts[1], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out sessionTime))
@@ -81,6 +82,7 @@ namespace Solrovia.LogManagement
             // The locals are named differently from the fields, but this argument order puts
             // parts[1] into Start, parts[2] into End and parts[3] into SessionSeedTime, the same
             // order ToFilePath writes them in.
+            success = true;
             return new CachedLogFileInfo(address, end, sessionTime, start, requestId);
         }
 

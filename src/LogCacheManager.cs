@@ -208,18 +208,21 @@ namespace Solrovia.LogManagement
 
 			public void NotifyChunkTransferred(int requestId, DateTime lastTimeInChunk)
 			{
-				// Ids not in the current group are ignored, so chunks for an old or unmonitored
-				// request don't move the progress.
-				if (requestTransferredSizes.ContainsKey(requestId))
+				lock (sync)
 				{
-					requestTransferredSizes[requestId] = (int)(lastTimeInChunk - currentTimeFrom).TotalSeconds;
+					// Ids not in the current group are ignored, so chunks for an old or unmonitored
+					// request don't move the progress.
+					if (requestTransferredSizes.ContainsKey(requestId))
+					{
+						requestTransferredSizes[requestId] = (int)(lastTimeInChunk - currentTimeFrom).TotalSeconds;
 
-					// A cancel is noticed only when a chunk or completion arrives.
-					if (progressMessage != null && progressMessage.Canceled)
-						handleCancelButton();
+						// A cancel is noticed only when a chunk or completion arrives.
+						if (progressMessage != null && progressMessage.Canceled)
+							handleCancelButton();
 
-					if (progressMessage != null)
-						progressMessage.Pulse(calculateProgressMessageCurrentPosition);
+						if (progressMessage != null)
+							progressMessage.Pulse(calculateProgressMessageCurrentPosition);
+					}
 				}
 			}
 
@@ -391,7 +394,7 @@ namespace Solrovia.LogManagement
 		{
 			// Taken on the caller's thread; the request itself is built inside the processor
 			// delegate.
-			int requestId = ++uniqueRequestId;
+			int requestId = Interlocked.Increment(ref uniqueRequestId);
 
 			processor.Send(() =>
 				{
@@ -420,7 +423,16 @@ namespace Solrovia.LogManagement
 
 							if (!NetUtil.IsThisMachine(component.Host))
 							{
-								timeDelta = ComponentStateTools.GetComponentTimeDelta(logTransferProxy.Sync, component.Identification);
+								try
+								{
+									timeDelta = ComponentStateTools.GetComponentTimeDelta(logTransferProxy.Sync, component.Identification);
+								}
+								catch
+								{
+									// Not registered yet, so the outer catch's cancel can't dispose it.
+									logTransferProxy.Dispose();
+									throw;
+								}
 							}
 						}
 						else
@@ -528,12 +540,12 @@ namespace Solrovia.LogManagement
 							if (data.Any())
 							{
 								DateTime? lastTime = null;
-								// Offsets of 3 or less are ignored and the text is appended as
-								// received. An offset of 5, for example, sends each record through
-								// parsing, adds the delta to its date and rewrites it.
-								if (request.TimeDelta <= 3) // No need to fiddle with time
+								// Offsets of 3 or less either way are ignored and the text is appended
+								// as received. An offset of 5 or -5, for example, sends each record
+								// through parsing, adds the delta to its date and rewrites it.
+								if (Math.Abs(request.TimeDelta) <= 3) // No need to fiddle with time
 								{
-									string buffer = System.Text.Encoding.ASCII.GetString(data, 0, data.Length);
+									string buffer = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
 
 									using (var writer = new StreamWriter(logFilePath, true))
 									{
@@ -770,7 +782,7 @@ namespace Solrovia.LogManagement
 					foreach (var expiredLog in expiredLogFiles)
 					{
 						log.InfoFormat(@"Deleting log file {0} from cache", expiredLog);
-						File.Delete(expiredLog);
+						DeleteFile(expiredLog);
 					}
 				}
 				catch (Exception ex)
@@ -876,7 +888,7 @@ namespace Solrovia.LogManagement
 				launchedProcess.StartInfo.UseShellExecute = false;
 				launchedProcess.StartInfo.RedirectStandardOutput = false;
 				launchedProcess.StartInfo.FileName = @"LogMaster.exe";
-				launchedProcess.StartInfo.Arguments = @"/quickmerge /skipchooseformnogrow " + tempLogFilePath;
+				launchedProcess.StartInfo.Arguments = @"/quickmerge /skipchooseformnogrow """ + tempLogFilePath + @"""";
 				launchedProcess.Start();
 			}
 			catch (Exception ex)

@@ -138,13 +138,19 @@ namespace Solrovia.LogManagement
         {
           bool cancelled = false;
           LogRequest cancelledRequest;
-          // Drains the whole bag on each record and stops if any entry equals this request; a
-          // cancelled transfer never sends a chunk marked last.
+          // Drains the whole bag on each record and stops if any entry equals this request; the
+          // other entries go back for the transfers they name. A cancelled transfer never sends a
+          // chunk marked last.
+          var otherCancels = new List<LogRequest>();
           while (cancelledRequests.TryTake(out cancelledRequest))
           {
             if (cancelledRequest.Equals(logRequest))
               cancelled = true;
+            else
+              otherCancels.Add(cancelledRequest);
           }
+          foreach (var otherCancel in otherCancels)
+            cancelledRequests.Add(otherCancel);
           if (cancelled)
           {
             log.InfoFormat("Cancelled request: {0}", logRequest);
@@ -196,8 +202,8 @@ namespace Solrovia.LogManagement
     private static Solrovia.Utilities.GZipCompressor.Packet compress(StringBuilder bld)
     {
       string s = bld.ToString();
-      // ASCII encoding turns every non-ASCII character into a question mark before compression.
-      byte[] data = Encoding.ASCII.GetBytes(s);
+      // UTF-8, as the cache decodes it, so non-ASCII characters arrive unchanged.
+      byte[] data = Encoding.UTF8.GetBytes(s);
       return GZipCompressor.Compress(data);
     }
 

@@ -39,8 +39,8 @@ namespace Solrovia.LogManagement
 
     public DateTime Sync()
     {
-      // Local time from this machine, as there is no remote clock to compare against.
-      return DateTime.Now;
+      // This machine's time in UTC, as LogTransferServer gives it; there is no remote clock here.
+      return DateTime.UtcNow;
     }
 
     public void TransferLogChunk(BaseLogicalAddress baseLogicalAddress, DateTime seedTime, int requestId, int chunk, bool last, GZipCompressor.Packet packet)

@@ -53,11 +53,14 @@ namespace Solrovia.LogManagement.Tests
             CachedLogFileInfo complete = make(start, 1, "x", true), unfinished = make(start, 2, "x", false);
             File.WriteAllText(Path.Combine(SolroviaLogger.GetLogPath(), "LogMaster7.dat"), "x");
             File.WriteAllText(Path.Combine(SolroviaLogger.GetLogPath(), "DiagInfo-x.zip"), "x");
+            string badTime = Path.Combine(SolroviaLogger.GetLogPath(), other + ".x.y.z.3.log");
+            File.WriteAllText(badTime, "x");
             Log.Info("own log present");
 
             Assert.Equal(new[] { complete }, cache.GetLogFilesInfo(true));
             Assert.Equal(new[] { unfinished }, cache.GetLogFilesInfo(false));
             File.Delete(Path.Combine(SolroviaLogger.GetLogPath(), "DiagInfo-x.zip"));
+            File.Delete(badTime);
         }
 
         [Fact]

@@ -529,6 +529,11 @@ namespace Solrovia.LogManagement
 
 						var request = componentLogRequests[requestId];
 
+						// A chunk still in flight when its request was cancelled is dropped, so the
+						// file that the cancel deleted is not written again.
+						if (request.State == ComponentLogRequest.RequestState.Cancelled)
+							return;
+
 						// A repeated last chunk is only logged; its data is still appended below.
 						if (request.State == ComponentLogRequest.RequestState.Complete && last)
 							log.WarnFormat(EventId.LogCacheRepeatedTransferComplete, @"Component={0} RequestId={1} repetitive Transfer Complete", baseLogicalAddress, requestId);

@@ -69,9 +69,12 @@ namespace Solrovia.LogManagement.Tests
         {
             int id = cache.RequestLog(new Component(other), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
             completedFile(id);
-            cache.RequestLog(new Component(other), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
+            DateTime seed = cache.GetLogFilesInfo(true).Single(f => f.RequestId == id).SessionSeedTime;
+            int cancelled = cache.RequestLog(new Component(other), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
             int own = cache.RequestLog(new Component(Self), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));
             cache.CancelComponentTransfers(other);
+            // A chunk that was on its way when the cancel came is dropped.
+            cache.TransferLogChunk(other, seed, cancelled, 1, true, GZipCompressor.Compress(new byte[] { 65 }));
             Thread.Sleep(1500);
             Assert.DoesNotContain(cache.GetLogFilesInfo(true).Concat(cache.GetLogFilesInfo(false)), f => f.Address == other);
             completedFile(own);

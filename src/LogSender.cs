@@ -134,6 +134,7 @@ namespace Solrovia.LogManagement
         int lineCount = 0;
         int chunkCount = 0;
         var bld = new StringBuilder();
+        var otherCancels = new List<LogRequest>();
         foreach (var logRecord in logRecordCollection)
         {
           bool cancelled = false;
@@ -141,7 +142,6 @@ namespace Solrovia.LogManagement
           // Drains the whole bag on each record and stops if any entry equals this request; the
           // other entries go back for the transfers they name. A cancelled transfer never sends a
           // chunk marked last.
-          var otherCancels = new List<LogRequest>();
           while (cancelledRequests.TryTake(out cancelledRequest))
           {
             if (cancelledRequest.Equals(logRequest))
@@ -151,6 +151,7 @@ namespace Solrovia.LogManagement
           }
           foreach (var otherCancel in otherCancels)
             cancelledRequests.Add(otherCancel);
+          otherCancels.Clear();
           if (cancelled)
           {
             log.InfoFormat("Cancelled request: {0}", logRequest);

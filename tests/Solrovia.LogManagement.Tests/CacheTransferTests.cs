@@ -65,6 +65,18 @@ namespace Solrovia.LogManagement.Tests
         }
 
         [Fact]
+        public void LocalSyncGivesUtcAsTheServerDoes()
+        {
+            var type = typeof(LogCacheManager).Assembly.GetType("Solrovia.LogManagement.LogTransferClientLocal");
+            using (var local = (ILogTransferDirect)Activator.CreateInstance(type, cache, null))
+            {
+                DateTime now = local.Sync();
+                Assert.Equal(DateTimeKind.Utc, now.Kind);
+                Assert.InRange((DateTime.UtcNow - now).TotalSeconds, 0, 5);
+            }
+        }
+
+        [Fact]
         public void CancelStopsTransfersAndDeletesTheComponentsFiles()
         {
             int id = cache.RequestLog(new Component(other), DateTime.Now.AddMinutes(-1), DateTime.Now.AddMinutes(1));

@@ -59,16 +59,16 @@ namespace Solrovia.LogManagement
                 return info;
             success = false;
 
-            DateTime sessionTime;
-            if (!DateTime.TryParseExact(parts[1], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out sessionTime))
-                return info;
-
             DateTime start;
-            if (!DateTime.TryParseExact(parts[2], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out start))
+            if (!DateTime.TryParseExact(parts[1], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out start))
                 return info;
 
             DateTime end;
-            if (!DateTime.TryParseExact(parts[3], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out end))
+            if (!DateTime.TryParseExact(parts[2], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out end))
+                return info;
+
+            DateTime sessionSeedTime;
+            if (!DateTime.TryParseExact(parts[3], DATE_TIME_FORMAT, null, System.Globalization.DateTimeStyles.None, out sessionSeedTime))
                 return info;
 
             int requestId;
@@ -79,11 +79,10 @@ namespace Solrovia.LogManagement
             if (parts[5].ToUpper() != LOG_FILE_EXTENSION.ToUpper())
                 return info;
 
-            // The locals are named differently from the fields, but this argument order puts
-            // parts[1] into Start, parts[2] into End and parts[3] into SessionSeedTime, the same
-            // order ToFilePath writes them in.
+            // parts[1] is Start, parts[2] End and parts[3] SessionSeedTime, the same order
+            // ToFilePath writes them in.
             success = true;
-            return new CachedLogFileInfo(address, end, sessionTime, start, requestId);
+            return new CachedLogFileInfo(address, sessionSeedTime, start, end, requestId);
         }
 
         public BaseLogicalAddress Address { get; private set; }

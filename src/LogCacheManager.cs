@@ -159,7 +159,7 @@ namespace Solrovia.LogManagement
 			/// and a finished request stores 1800, so a group of three sums to 5400 when done.
 			/// </summary>
 			private readonly IDictionary<int, int> requestTransferredSizes;
-			private const int PENDING_REQUEST_GROUP = 3 * 60 * 1000; // Three minutes
+			private const int PENDING_REQUEST_GROUP_TIMEOUT = 3 * 60 * 1000; // Three minutes
 			private IProgressMessage progressMessage;
 			private readonly object sync = new object();
 			private bool launchViewerWhenComplete;
@@ -202,7 +202,7 @@ namespace Solrovia.LogManagement
 
 					// Fires once after the timeout; Timeout.Infinite as the period prevents
 					// repeats.
-					pendingRequestTimer = new Timer(pendingRequestTimerCallback, null, PENDING_REQUEST_GROUP, Timeout.Infinite);
+					pendingRequestTimer = new Timer(pendingRequestTimerCallback, null, PENDING_REQUEST_GROUP_TIMEOUT, Timeout.Infinite);
 				}
 			}
 
@@ -597,8 +597,8 @@ namespace Solrovia.LogManagement
 								// cleanup and viewer launch select files by this flag.
 								if (File.Exists(logFilePath))
 								{
-									FileAttributes cachedLogFileType = File.GetAttributes(logFilePath);
-									File.SetAttributes(logFilePath, cachedLogFileType | FileAttributes.ReadOnly);
+									FileAttributes cachedLogFileAttributes = File.GetAttributes(logFilePath);
+									File.SetAttributes(logFilePath, cachedLogFileAttributes | FileAttributes.ReadOnly);
 								}
 								
 								// Setting Complete disposes the transfer client before the group
@@ -804,10 +804,10 @@ namespace Solrovia.LogManagement
 				// A missing file lands in the empty catch. Read-only is cleared first because
 				// File.Delete does not remove read-only files. Other errors are logged and not
 				// rethrown.
-				FileAttributes logFileType = File.GetAttributes(logFilePath);
+				FileAttributes logFileAttributes = File.GetAttributes(logFilePath);
 
-				if ((logFileType & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
-					File.SetAttributes(logFilePath, logFileType & ~FileAttributes.ReadOnly);
+				if ((logFileAttributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
+					File.SetAttributes(logFilePath, logFileAttributes & ~FileAttributes.ReadOnly);
 
 				File.Delete(logFilePath);
 			}

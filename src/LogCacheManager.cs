@@ -365,7 +365,7 @@ namespace Solrovia.LogManagement
 		/// 14:03:27.845 becomes 14:03:27. It is stored in each request and compared with the seed
 		/// of incoming chunks and of cached files, to tell this session's files from older ones.
 		/// </summary>
-		private readonly DateTime sessionSeedTime = DateTime.ParseExact(DateTime.Now.ToString(@"yy-MM-dd_HH-mm-ss"), @"yy-MM-dd_HH-mm-ss", null);
+		private readonly DateTime sessionSeedTime = DateTime.ParseExact(DateTime.Now.ToString(CachedLogFileInfo.DATE_TIME_FORMAT), CachedLogFileInfo.DATE_TIME_FORMAT, null);
 		private readonly ComponentStateLogger componentStateLogger;
 		private readonly IDictionary<int, ComponentLogRequest> componentLogRequests = new Dictionary<int, ComponentLogRequest>();
 		private readonly object uniqueLogMasterIdSync = new object();
@@ -567,12 +567,12 @@ namespace Solrovia.LogManagement
 
 									string errorMessage = null;
 
-									LogLib.LogRecordCollection recordCollection = LogLib.
+									LogRecordCollection recordCollection =
 										LogLibTools.CreateLogRecordCollection(memStrm, DateTime.MinValue, DateTime.MaxValue, ref errorMessage);
 
 									using (var writer = new StreamWriter(logFilePath, true))
 									{
-										foreach (LogLib.VirtualLogRecord record in recordCollection)
+										foreach (VirtualLogRecord record in recordCollection)
 										{
 											if (record.LogRecord.LogDate != null)
 											{
@@ -716,7 +716,7 @@ namespace Solrovia.LogManagement
 				{
 					foreach (CachedLogFileInfo fileInfo in cachedLogFileInfos)
 					{
-						LogCacheManager.DeleteFile(fileInfo.ToFilePath());
+						DeleteFile(fileInfo.ToFilePath());
 					}
 				});
 		}
@@ -923,9 +923,7 @@ namespace Solrovia.LogManagement
 			var cachedLogFileInfo = new CachedLogFileInfo(request.Address, sessionSeedTime,
 			                                              request.LogRequest.Start, request.LogRequest.End, requestId);
 
-			string logFilePath = cachedLogFileInfo.ToFilePath();
-
-			return logFilePath;
+			return cachedLogFileInfo.ToFilePath();
 		}
 
 		private CachedLogFileInfo[] getAllLogFilesInCache()

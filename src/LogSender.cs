@@ -42,7 +42,7 @@ namespace Solrovia.LogManagement
     /// <summary>
     /// Milliseconds the worker sleeps whenever the queue is empty.
     /// </summary>
-    private  const  int FREQUENCY = 1000;
+    private  const  int IDLE_DELAY = 1000;
     private const int LOG_LINES_PER_CHUNK = 100;
 
     /// <summary>
@@ -115,7 +115,7 @@ namespace Solrovia.LogManagement
         // The loop only sleeps when nothing is left, so queued requests follow each other at once,
         // and a stop is noticed within about a second when idle.
         if (workingQueue.IsEmpty)
-          await Task.Delay(FREQUENCY);
+          await Task.Delay(IDLE_DELAY);
       }
       stopped.Set();
     }

@@ -41,9 +41,9 @@ namespace Solrovia.LogManagement
 			logCacheManager.DeleteExpiredFiles(expiryPoint);
 
 			string logFileBasename = ComponentIdentification.String();
-			var laterDiagnosticFiles = SolroviaLogger.GetLogFileNames(logFileBasename);
+			var logFiles = SolroviaLogger.GetLogFileNames(logFileBasename);
 
-			foreach (string logFile in laterDiagnosticFiles)
+			foreach (string logFile in logFiles)
 			{
 				try
 				{
